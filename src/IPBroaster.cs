@@ -46,7 +46,9 @@ namespace NetServer
             }
             //局域网广播，全部监听接口
             this.udpClient = new UdpClient(new IPEndPoint(IPAddress.Any, 8001));
-            this.ipPoint = new IPEndPoint(IPAddress.Broadcast, 8426);
+            // NETSERVER_BROADCAST_IP, when set, takes the place of the LAN broadcast address.
+            string broadcastIp = Environment.GetEnvironmentVariable("NETSERVER_BROADCAST_IP");
+            this.ipPoint = new IPEndPoint(string.IsNullOrEmpty(broadcastIp) ? IPAddress.Broadcast : IPAddress.Parse(broadcastIp), 8426);
             // The packet is built once here; calling again with new values replaces it while the
             // old thread keeps running.
             this.buffer = PackageBuffer(serverName, serverIp, serverPort);
