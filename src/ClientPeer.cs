@@ -241,106 +241,107 @@ namespace NetServer
         /// </summary>
         private void ProcessData()
         {
-            ProtocolBinary protocol = null;
-            try
+            // Splits one message a pass, until the held data runs out or is too short.
+            while (true)//一个while循环，直到数据全部接受完成
             {
-                m_IsReceiveProcess = true;
-                //当前的是inmemorystream byte[]
-                var tndex = (int)m_CacheInMemory.Position;
-                if (m_CurInDataLength == 0)
+                ProtocolBinary protocol = null;
+                try
                 {
-                    //数据都没有的话就清空
-                    m_CacheInMemory.Position = 0;
-                    m_IsReceiveProcess = false;//处理数据结束
-                    return;
-                }
-                //将Reader截取流分块
-                //可读出指令是多长
-                //接受数据小于指令长度，现在缓存数组中的数据太少了
-                if (m_CurInDataLength < 4)
-                {
-                    // Fewer than four bytes cannot hold the length prefix, so the leftover is
-                    // moved to the front to wait for more data.
-                    m_CacheInMemory.Position = 0;
-                    //等到下次收到数据，并且你可以直到下次接收到的总的数据量大于4
-                    m_CacheInMemory.Write(m_HandleBuffer, tndex + m_OffsetIn, m_CurInDataLength);
-                    m_IsReceiveProcess = false;//处理数据结束
-                    return;
-                }
-                int length = m_CacheInReader.ReadInt32();
-                //数据长度必须为非负数，且数据包（含4字节长度头）不能超过缓存大小
-                if (length < 0 || length > m_CacheInMemory.Capacity - 4)
-                {
-                    m_CurInDataLength = 0;
-                    m_CacheInMemory.Position = 0;
-                    m_IsReceiveProcess = false;//处理数据结束
-                    Log.Error($"Client数据长度无效->{length}");
-                    Disconnect?.Invoke(this, CloseClientCode.InvalidMessage, "Client数据长度无效");
-                    return;
-                }
-                // Bytes available after the length prefix; with 30 bytes held and a length of 20,
-                // 6 bytes belong to the next message.
-                int curDataNoLength = this.m_CurInDataLength - 4;//山下文中读出的可用未读字节的数据大小
-                
-                //数据长度不够拆分，假如我们现在需要的数据是20m，而上下文只有19m，缺少数据
-                if (length > curDataNoLength)
-                {
-                    // A partial message is moved to the front so the next receive can append
-                    // behind it; when it is already at the front, the position is set to its end.
-                    if (tndex != 0)
-                    {//和输入流的写入位置挨一起
-                     //假如这一次偏移量不是从0开始的，证明这次存储的内存块在中途断了，存储了一个指令，返了一个null
-                      m_CacheInMemory.Position = 0;
-                        //移位：从innerMemoryStream最开始结束出写入一段接受到的byte[]
+                    m_IsReceiveProcess = true;
+                    //当前的是inmemorystream byte[]
+                    var tndex = (int)m_CacheInMemory.Position;
+                    if (m_CurInDataLength == 0)
+                    {
+                        //数据都没有的话就清空
+                        m_CacheInMemory.Position = 0;
+                        m_IsReceiveProcess = false;//处理数据结束
+                        return;
+                    }
+                    //将Reader截取流分块
+                    //可读出指令是多长
+                    //接受数据小于指令长度，现在缓存数组中的数据太少了
+                    if (m_CurInDataLength < 4)
+                    {
+                        // Fewer than four bytes cannot hold the length prefix, so the leftover is
+                        // moved to the front to wait for more data.
+                        m_CacheInMemory.Position = 0;
+                        //等到下次收到数据，并且你可以直到下次接收到的总的数据量大于4
                         m_CacheInMemory.Write(m_HandleBuffer, tndex + m_OffsetIn, m_CurInDataLength);
+                        m_IsReceiveProcess = false;//处理数据结束
+                        return;
+                    }
+                    int length = m_CacheInReader.ReadInt32();
+                    //数据长度必须为非负数，且数据包（含4字节长度头）不能超过缓存大小
+                    if (length < 0 || length > m_CacheInMemory.Capacity - 4)
+                    {
+                        m_CurInDataLength = 0;
+                        m_CacheInMemory.Position = 0;
+                        m_IsReceiveProcess = false;//处理数据结束
+                        Log.Error($"Client数据长度无效->{length}");
+                        Disconnect?.Invoke(this, CloseClientCode.InvalidMessage, "Client数据长度无效");
+                        return;
+                    }
+                    // Bytes available after the length prefix; with 30 bytes held and a length of 20,
+                    // 6 bytes belong to the next message.
+                    int curDataNoLength = this.m_CurInDataLength - 4;//山下文中读出的可用未读字节的数据大小
+                
+                    //数据长度不够拆分，假如我们现在需要的数据是20m，而上下文只有19m，缺少数据
+                    if (length > curDataNoLength)
+                    {
+                        // A partial message is moved to the front so the next receive can append
+                        // behind it; when it is already at the front, the position is set to its end.
+                        if (tndex != 0)
+                        {//和输入流的写入位置挨一起
+                         //假如这一次偏移量不是从0开始的，证明这次存储的内存块在中途断了，存储了一个指令，返了一个null
+                          m_CacheInMemory.Position = 0;
+                            //移位：从innerMemoryStream最开始结束出写入一段接受到的byte[]
+                            m_CacheInMemory.Write(m_HandleBuffer, tndex + m_OffsetIn, m_CurInDataLength);
+                        }
+                        else
+                        {
+                            m_CacheInMemory.Position = m_CurInDataLength;
+                        }
+                        m_IsReceiveProcess = false;//处理数据结束
+                        return;
+                    }
+                    //数据满足处理解析条件
+                    this.m_CurInDataLength -= length + 4;
+                    //innerstream截取了我们可用的全部信息（指令请求体）buffer
+                    m_CacheInMemory.Position = tndex + length + 4;
+                    //数据处理
+                    protocol = ProtocolBinary.Create(m_HandleBuffer, m_OffsetIn + tndex + 4, length);
+
+                    //检测心跳包
+                    if (protocol.GetProtocolCode() == -1000)
+                    {
+                        protocol.ReadInt();//指令码类型
+                        long time = protocol.ReadLong();//客户端发送过来的时间戳
+                        this.LastHeartBeatTicks = DateTime.Now.Ticks;
+                        ServerPool.Release(protocol);
+                        //回传给客户端，已经成功收到心跳包
+                        protocol = ProtocolBinary.Create();
+                        protocol.Write(-1000);
+                        protocol.Write(time);//服务器返回客户端发送的信息(心跳连接成功)
+                        // The echo carries back the client's own timestamp unchanged.
+                        this.Send(protocol);
                     }
                     else
                     {
-                        m_CacheInMemory.Position = m_CurInDataLength;
+                        //数据传出
+                        onProcessComplete?.Invoke(this, protocol);
                     }
-                    m_IsReceiveProcess = false;//处理数据结束
-                    return;
                 }
-                //数据满足处理解析条件
-                this.m_CurInDataLength -= length + 4;
-                //innerstream截取了我们可用的全部信息（指令请求体）buffer
-                m_CacheInMemory.Position = tndex + length + 4;
-                //数据处理
-                protocol = ProtocolBinary.Create(m_HandleBuffer, m_OffsetIn + tndex + 4, length);
-
-                //检测心跳包
-                if (protocol.GetProtocolCode() == -1000)
+                catch (Exception e)
                 {
-                    protocol.ReadInt();//指令码类型
-                    long time = protocol.ReadLong();//客户端发送过来的时间戳
-                    this.LastHeartBeatTicks = DateTime.Now.Ticks;
-                    ServerPool.Release(protocol);
-                    //回传给客户端，已经成功收到心跳包
-                    protocol = ProtocolBinary.Create();
-                    protocol.Write(-1000);
-                    protocol.Write(time);//服务器返回客户端发送的信息(心跳连接成功)
-                    // The echo carries back the client's own timestamp unchanged.
-                    this.Send(protocol);
-                }
-                else
-                {
-                    //数据传出
-                    onProcessComplete?.Invoke(this, protocol);
+                    Log.Error($"Client解析数据长度异常->{e}");
+                    Disconnect?.Invoke(this, CloseClientCode.InvalidMessage, "Client解析数据长度异常");
+                    if (protocol != null)
+                    {
+                        ServerPool.Release(protocol);
+                        protocol = null;
+                    }
                 }
             }
-            catch (Exception e)
-            {
-                Log.Error($"Client解析数据长度异常->{e}");
-                Disconnect?.Invoke(this, CloseClientCode.InvalidMessage, "Client解析数据长度异常");
-                if (protocol != null)
-                {
-                    ServerPool.Release(protocol);
-                    protocol = null;
-                }
-            }
-            // Calls itself until the held data runs out or is too short; each message adds a stack
-            // frame, so many small messages in one receive go that many calls deep.
-            ProcessData();//一个while循环，直到数据全部接受完成
         }
         #endregion
 

@@ -445,6 +445,9 @@ namespace NetServer
             }//没有开启啊
             try
             {
+                // The accept in flight holds a place that closing the socket never gives back.
+                if (IsOpen)
+                    this.m_AcceptSemaphore.Release();
                 IsOpen = false;
                 lock (listConnectedClient)
                 {
