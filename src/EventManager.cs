@@ -41,7 +41,7 @@ namespace NetServer
             if (dictHandlers.TryGetValue(code, out t))
             {
                 // Any exception from a handler reaches the caller of Fire.
-                t(arg);
+                t?.Invoke(arg);
             }
         }
     }
