@@ -33,7 +33,6 @@ namespace NetServer.Tests
         public void Dispose()
         {
             this.m_Clients.ForEach(client => client.Close());
-            this.m_Server.Close();
             this.m_Server.QuitServer();
         }
 
