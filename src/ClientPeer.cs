@@ -386,17 +386,17 @@ namespace NetServer
             lock (this.m_CacheOutMemory)
             {
                 this.m_CacheOutMemory.Write(packet, 0, length);
+                if (!m_IsSendProcess)
+                    this.HandleSend();
             }
-            if (!m_IsSendProcess)
-                this.HandleSend();
         }
         /// <summary>
         /// 异常的发送，将发送的缓存数据流透露到发送至socket上下文绑定的缓存数据结构体中
         /// </summary>
         private void HandleSend()
         {
-            // Set before the lock so a second Send seen at the same moment does not start another
-            // send.
+            // Each Send reads the flag under the output stream's lock, so only one send is in
+            // flight.
             m_IsSendProcess = true;
             lock (this.m_CacheOutMemory)
             {

@@ -8,22 +8,28 @@ namespace NetServer
         static ConcurrentDictionary<int, Action<object>> dictHandlers = new ConcurrentDictionary<int, Action<object>>();
         public static void Subscribe(int code, Action<object> callBack)
         {
-            if (dictHandlers.ContainsKey(code))
+            // The read and write of a code's handlers are one step under the lock, so no callback
+            // is lost when two threads subscribe at once.
+            lock (dictHandlers)
             {
-                // With ConcurrentDictionary this read and write are separate steps, so two
-                // subscribers to one code at once can lose one of the callbacks.
-                dictHandlers[code] += callBack;
-            }
-            else
-            {
-                dictHandlers.TryAdd(code, callBack);
+                if (dictHandlers.ContainsKey(code))
+                {
+                    dictHandlers[code] += callBack;
+                }
+                else
+                {
+                    dictHandlers.TryAdd(code, callBack);
+                }
             }
         }
         public static void Unsubscribe(int code, Action<object> callBack)
         {
-            if (dictHandlers.ContainsKey(code))
+            lock (dictHandlers)
             {
-                dictHandlers[code] -= callBack;
+                if (dictHandlers.ContainsKey(code))
+                {
+                    dictHandlers[code] -= callBack;
+                }
             }
         }
         public static void Remove(int code)

@@ -152,9 +152,10 @@ namespace NetServer
             // 10 × 2 = 40 MB per manager.
             m_SocketBufferManager = new BufferManager(bufferSize * maxCount * 2, bufferSize);
             m_HandleDataBufferManager = new BufferManager(bufferSize * maxCount * 2, bufferSize);
-            // Each accept takes one count and CloseClient gives one back, so at most ten peers are
-            // connected at once.
-            m_AcceptSemaphore = new Semaphore(maxCount, maxCount);
+            // Each accept takes one count and the update loop gives one back once it has reported
+            // the client closed, so at most ten peers are in use at once. One more may stand for a
+            // moment: the count Close gives back to an accept waiting for a place, until it takes it.
+            m_AcceptSemaphore = new Semaphore(maxCount, maxCount + 1);
 
             //连接客户端集合最大为10，默认对象池数量为10，对象和集合数量一致，也为10，
             listConnectedClient = new List<ClientPeer>();
@@ -224,6 +225,9 @@ namespace NetServer
             catch (Exception e)
             {
                 Log.Info($"服务器启动异常:\n{e}");
+                // A failed start leaves no socket behind, so a later Start can try again.
+                this.serverSocket?.Close();
+                this.serverSocket = null;
                 this.OnServerOpend?.Invoke(false);
                 return false;
             }
@@ -257,6 +261,11 @@ namespace NetServer
                     //触发客户端下线委托
                     ClientPeer disConnClient = queueDisconnect.Dequeue();
                     OnClientDisconnected?.Invoke(disConnClient);
+                    // Only once reported does the peer go back to the pool and free its place, so
+                    // it serves no new client before.
+                    ServerPool.Release(disConnClient);
+                    //释放客户端无限长的连接等待信号
+                    this.m_AcceptSemaphore.Release();
                 }
             }
             //队列处理（协议解析后的数据委托处理，继续处理完刚结束的还没继续发送的队列数据）
@@ -295,14 +304,17 @@ namespace NetServer
                 e.AcceptSocket = null;
             }
 
-            if (this.serverSocket == null)
+            //等待信号触发
+            this.m_AcceptSemaphore.WaitOne();
+            // Close gives its places back only once the socket is gone, so an accept that waited
+            // through Close stops here.
+            Socket socket = this.serverSocket;
+            if (socket == null)
             {
                 return;
             }
-            //等待信号触发
-            this.m_AcceptSemaphore.WaitOne();
             //异步监听客户端连接
-            if (!serverSocket.AcceptAsync(e))
+            if (!socket.AcceptAsync(e))
             {
                 // A synchronous accept is handled here, since Completed will not fire.
                 this.ProcessAccept(e);
@@ -345,10 +357,12 @@ namespace NetServer
             else
             {
                 // OperationAborted comes from closing the listening socket and is not logged;
-                // after any error, accepting stops.
+                // after another error, the failed accept's place is given back and accepting goes on.
                 if (e.SocketError != System.Net.Sockets.SocketError.OperationAborted)
                 {
                     Log.Error("接受客户端异常->" + e.SocketError);
+                    this.m_AcceptSemaphore.Release();
+                    this.StartAccept(e);
                 }
             }
         }
@@ -372,10 +386,7 @@ namespace NetServer
             // long.
             timerHeart.Stop();
             long ticks = DateTime.Now.Ticks;
-            if (EventHeartBeat != null)
-            {
-                EventHeartBeat(ticks);
-            }
+            EventHeartBeat?.Invoke(ticks);
             timerHeart.Start();
         }
         /// <summary>
@@ -417,12 +428,9 @@ namespace NetServer
                     }
                     EventHeartBeat -= client.HandleHeartBeat;
                     listConnectedClient.Remove(client);
-                    // Goes back to the pool while its disconnect event may still be queued for the
-                    // update loop.
-                    ServerPool.Release(client);
+                    // The update loop pools the peer once it has reported it closed.
+                    client.ClientSocket.Close();
                     Interlocked.Decrement(ref mAcceptedClientsCount);
-                    //释放客户端无限长的连接等待信号
-                    this.m_AcceptSemaphore.Release();
                 }
             }
             catch (Exception e)
@@ -445,9 +453,6 @@ namespace NetServer
             }//没有开启啊
             try
             {
-                // The accept in flight holds a place that closing the socket never gives back.
-                if (IsOpen)
-                    this.m_AcceptSemaphore.Release();
                 IsOpen = false;
                 lock (listConnectedClient)
                 {
@@ -464,13 +469,21 @@ namespace NetServer
                     }
                     listConnectedClient.Clear();
                 }//清空连接因此停服
-                while (queueClientMsg.Count > 0)
+                lock (queueClientMsg)
                 {
-                    //释放掉队列中的消息
-                    ServerPool.Release(this.queueClientMsg.Dequeue().Proto);
+                    while (queueClientMsg.Count > 0)
+                    {
+                        //释放掉队列中的消息
+                        ServerPool.Release(this.queueClientMsg.Dequeue().Proto);
+                    }
                 }
                 this.serverSocket.Close();
                 this.serverSocket = null;
+                // The accept in flight, or the one waiting for a place, holds a place that closing
+                // the socket never gives back.
+                this.m_AcceptSemaphore.Release();
+                // Reports the dropped clients, which frees their peers and places for Start.
+                this.OnUpdate();
                 this.mIPBroaster.Close();
                 this.timerHeart.Stop();
                 return true;
@@ -490,10 +503,9 @@ namespace NetServer
             this.Close();
             this.timerHeart.Stop();
             this.timerHeart.Close();
-            // Buffers of the handle-data manager stay allocated; only the socket buffer manager is
-            // freed.
             ServerPool.RemoveAll<ClientPeer>();//从对象池中移除对象
             this.m_SocketBufferManager.FreeAllBuffer();
+            this.m_HandleDataBufferManager.FreeAllBuffer();
             this.m_AcceptSemaphore.Close();
         }
         #endregion

@@ -178,13 +178,16 @@ namespace NetServer
 
         /// <summary>
         /// The removed object goes back to the pool, so any reference obtained earlier may later be
-        /// refilled for another job.
+        /// refilled for another job; from another thread, it waits for a running pass to end.
         /// </summary>
         public void RemoveTaskModel(int id)
         {
-            TimeTaskModel taskModel;
-            DictModels.TryRemove(id, out taskModel);
-            ServerPool.Release<TimeTaskModel>(taskModel);
+            lock (DictModels)
+            {
+                TimeTaskModel taskModel;
+                DictModels.TryRemove(id, out taskModel);
+                ServerPool.Release<TimeTaskModel>(taskModel);
+            }
         }
 
 

@@ -26,14 +26,16 @@ namespace NetServer.Tests
         public ServerPeerTests()
         {
             Environment.SetEnvironmentVariable("NETSERVER_BROADCAST_IP", "127.0.0.1");
-            this.m_Server = new ServerPeer(this.m_Opened.Add, this.m_Connected.Add, this.m_Closed.Add,
+            // A closed peer is reported before it can serve another client.
+            this.m_Server = new ServerPeer(this.m_Opened.Add, this.m_Connected.Add,
+                client => this.m_Closed.Add(client.IsUse ? null : client),
                 (client, protocol) => this.m_Received.Add(this.m_Read(protocol)));
         }
 
         public void Dispose()
         {
-            this.m_Clients.ForEach(client => client.Close());
             this.m_Server.QuitServer();
+            this.m_Clients.ForEach(client => client.Close());
         }
 
         [Fact]
@@ -143,6 +145,7 @@ namespace NetServer.Tests
             {
                 holder.Stop();
             }
+            Assert.True(this.m_Server.Start("busy", 27107));
         }
 
         [Fact]
@@ -184,7 +187,8 @@ namespace NetServer.Tests
 
             this.m_Clients[0].Close();
             this.WaitFor(() => this.m_Connected.Count == 11 && this.m_Received.Count == 1
-                && this.m_Server.AcceptedClientsCount == 10);
+                && this.m_Server.AcceptedClientsCount == 10 && this.m_Closed.Count == 1);
+            Assert.Same(this.m_Connected[0], this.m_Closed[0]);
         }
 
         [Fact]

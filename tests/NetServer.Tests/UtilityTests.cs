@@ -6,6 +6,8 @@ namespace NetServer.Tests
     using System.Linq;
     using System.Net.Sockets;
     using System.Threading;
+    using System.Threading.Tasks;
+    using Protocol;
     using Xunit;
 
     /// <summary>
@@ -49,6 +51,18 @@ namespace NetServer.Tests
                 WaitFor(() => passes == 2);
                 Assert.Equal(runsAfterRemove, intervalRuns);
                 Assert.Null(timers.GetTaskModel(interval));
+
+                // Removed from another thread while its pass runs; with the pool empty, the next
+                // task takes its object, and must still run.
+                ServerPool.RemoveAll<TimeTaskModel>();
+                bool laterRan = false;
+                int removed = 0;
+                removed = timers.WriteScheduleTicks(0L, () => Task.Run(() =>
+                {
+                    timers.RemoveTaskModel(removed);
+                    timers.WriteScheduleTicks(1L, () => laterRan = true);
+                }).Wait(TimeSpan.FromSeconds(1)));
+                WaitFor(() => laterRan);
             }
             finally
             {
