@@ -96,7 +96,7 @@ namespace NetServer
         /// <summary>
         /// ip广播
         /// </summary>
-        private IPBroaster mIPBroaster;
+        private IPBroadcaster mIPBroadcaster;
         #region 构造
         /// <summary>
         /// 获取服务器主机的ip服务器
@@ -187,7 +187,7 @@ namespace NetServer
             timerHeart.AutoReset = true;
             timerHeart.Enabled = true;
             timerHeart.Stop();
-            this.mIPBroaster = new IPBroaster();
+            this.mIPBroadcaster = new IPBroadcaster();
         }
         #endregion
         #region 继续开/关服务器
@@ -217,7 +217,7 @@ namespace NetServer
                 timerHeart.Start();
                 //异步接受客户端连接
                 StartAccept(null);
-                this.mIPBroaster.StartBroast(serverName, AddressIP, port);
+                this.mIPBroadcaster.StartBroadcast(serverName, AddressIP, port);
                 this.OnServerOpend?.Invoke(true);
                 this.IsOpen = true;
                 return true;//启动成功
@@ -484,7 +484,7 @@ namespace NetServer
                 this.m_AcceptSemaphore.Release();
                 // Reports the dropped clients, which frees their peers and places for Start.
                 this.OnUpdate();
-                this.mIPBroaster.Close();
+                this.mIPBroadcaster.Close();
                 this.timerHeart.Stop();
                 return true;
             }

@@ -1,7 +1,7 @@
 namespace Protocol
 {
     /// <summary>
-    /// The server's name, address and port that IPBroaster sends on the LAN.
+    /// The server's name, address and port that IPBroadcaster sends on the LAN.
     /// </summary>
     public class IpPortDto
     {

@@ -10,7 +10,7 @@ namespace NetServer
     /// Sends one fixed packet with the server name, address and port to the broadcast address once
     /// a second on its own thread.
     /// </summary>
-    internal class IPBroaster
+    internal class IPBroadcaster
     {
         private UdpClient udpClient;
 
@@ -20,9 +20,9 @@ namespace NetServer
 
         public bool IsOpen { get; private set; }
 
-        private Thread mStartServer;
+        private Thread mBroadcastThread;
 
-        public IPBroaster()
+        public IPBroadcaster()
         {
             this.IsOpen = false;
         }
@@ -33,7 +33,7 @@ namespace NetServer
         /// <param name="serverName">服务器名称</param>
         /// <param name="serverIp">服务器广播ip地址</param>
         /// <param name="serverPort">服务器广播端口号</param>
-        public void StartBroast(string serverName, string serverIp, int serverPort)
+        public void StartBroadcast(string serverName, string serverIp, int serverPort)
         {
             // A repeat call drops the old socket so the fixed local port 8001 can be bound again.
             if (this.udpClient != null)
@@ -56,8 +56,8 @@ namespace NetServer
             if (this.IsOpen)
                 return;
             this.IsOpen = true;
-            this.mStartServer = new Thread(new ThreadStart(this.Update));
-            this.mStartServer.Start();
+            this.mBroadcastThread = new Thread(new ThreadStart(this.Update));
+            this.mBroadcastThread.Start();
         }
 
         public void Update()
@@ -114,8 +114,8 @@ namespace NetServer
                 this.IsOpen = false;
                 // The loop may be inside Sleep, so the thread is aborted rather than left waiting
                 // to see IsOpen turn false.
-                this.mStartServer.Abort();
-                this.mStartServer = null;
+                this.mBroadcastThread.Abort();
+                this.mBroadcastThread = null;
                 if (this.udpClient == null)
                     return;
                 lock (this.udpClient)
@@ -126,7 +126,7 @@ namespace NetServer
             }
             catch (Exception e)
             {
-                Log.Error(string.Format("IPBroaster关闭异常->{0}", e));
+                Log.Error(string.Format("IPBroadcaster关闭异常->{0}", e));
             }
         }
     }
