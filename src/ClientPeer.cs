@@ -249,7 +249,7 @@ namespace NetServer
                 {
                     m_IsReceiveProcess = true;
                     //当前的是inmemorystream byte[]
-                    var tndex = (int)m_CacheInMemory.Position;
+                    var index = (int)m_CacheInMemory.Position;
                     if (m_CurInDataLength == 0)
                     {
                         //数据都没有的话就清空
@@ -266,7 +266,7 @@ namespace NetServer
                         // moved to the front to wait for more data.
                         m_CacheInMemory.Position = 0;
                         //等到下次收到数据，并且你可以直到下次接收到的总的数据量大于4
-                        m_CacheInMemory.Write(m_HandleBuffer, tndex + m_OffsetIn, m_CurInDataLength);
+                        m_CacheInMemory.Write(m_HandleBuffer, index + m_OffsetIn, m_CurInDataLength);
                         m_IsReceiveProcess = false;//处理数据结束
                         return;
                     }
@@ -290,12 +290,12 @@ namespace NetServer
                     {
                         // A partial message is moved to the front so the next receive can append
                         // behind it; when it is already at the front, the position is set to its end.
-                        if (tndex != 0)
+                        if (index != 0)
                         {//和输入流的写入位置挨一起
                          //假如这一次偏移量不是从0开始的，证明这次存储的内存块在中途断了，存储了一个指令，返了一个null
                           m_CacheInMemory.Position = 0;
                             //移位：从innerMemoryStream最开始结束出写入一段接受到的byte[]
-                            m_CacheInMemory.Write(m_HandleBuffer, tndex + m_OffsetIn, m_CurInDataLength);
+                            m_CacheInMemory.Write(m_HandleBuffer, index + m_OffsetIn, m_CurInDataLength);
                         }
                         else
                         {
@@ -307,9 +307,9 @@ namespace NetServer
                     //数据满足处理解析条件
                     this.m_CurInDataLength -= length + 4;
                     //innerstream截取了我们可用的全部信息（指令请求体）buffer
-                    m_CacheInMemory.Position = tndex + length + 4;
+                    m_CacheInMemory.Position = index + length + 4;
                     //数据处理
-                    protocol = ProtocolBinary.Create(m_HandleBuffer, m_OffsetIn + tndex + 4, length);
+                    protocol = ProtocolBinary.Create(m_HandleBuffer, m_OffsetIn + index + 4, length);
 
                     //检测心跳包
                     if (protocol.GetProtocolCode() == -1000)

@@ -76,7 +76,7 @@ namespace NetServer
         /// <summary>
         /// 开发者传入的开启回调
         /// </summary>
-        private Action<bool> OnServerOpend;
+        private Action<bool> OnServerOpened;
         /// <summary>
         /// 开发者传入的客户端上线回调
         /// </summary>
@@ -136,9 +136,9 @@ namespace NetServer
         /// 服务器是否开启
         /// </summary>
         public bool IsOpen { get; private set; }
-        public ServerPeer(Action<bool> onServerOpend, Action<ClientPeer> onClientConnected, Action<ClientPeer> onClientClosed, Action<ClientPeer, ProtocolBinary> onReceivedData)
+        public ServerPeer(Action<bool> onServerOpened, Action<ClientPeer> onClientConnected, Action<ClientPeer> onClientClosed, Action<ClientPeer, ProtocolBinary> onReceivedData)
         {
-            this.OnServerOpend = onServerOpend;
+            this.OnServerOpened = onServerOpened;
             this.OnClientConnect = onClientConnected;
             this.OnClientDisconnected = onClientClosed;
             this.OnReceived = onReceivedData;
@@ -218,7 +218,7 @@ namespace NetServer
                 //异步接受客户端连接
                 StartAccept(null);
                 this.mIPBroadcaster.StartBroadcast(serverName, AddressIP, port);
-                this.OnServerOpend?.Invoke(true);
+                this.OnServerOpened?.Invoke(true);
                 this.IsOpen = true;
                 return true;//启动成功
             }
@@ -228,7 +228,7 @@ namespace NetServer
                 // A failed start leaves no socket behind, so a later Start can try again.
                 this.serverSocket?.Close();
                 this.serverSocket = null;
-                this.OnServerOpend?.Invoke(false);
+                this.OnServerOpened?.Invoke(false);
                 return false;
             }
         }
@@ -518,6 +518,6 @@ namespace NetServer
         /// <summary>
         /// 客户端数据解析完成的委托
         /// </summary>
-        public delegate void ReceiveCompleted(ClientPeer client, ProtocolBinary protcol);
+        public delegate void ReceiveCompleted(ClientPeer client, ProtocolBinary protocol);
     }
 }

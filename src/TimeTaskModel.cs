@@ -18,7 +18,7 @@ namespace NetServer
 
     public class TimeTaskModel : IReference, IDisposable
     {
-        private Action execut;//任务
+        private Action execute;//任务
 
         public TimeEventType TimeEventType { get; private set; }
         public long ExecutTime { get; private set; }
@@ -28,7 +28,7 @@ namespace NetServer
         public TimeTaskModel()
         {
             Id = 0;
-            execut = null;
+            execute = null;
             this.ExecutTime = 0;
             this.IntervalTime = 0;
             TimeEventType = TimeEventType.Once;
@@ -37,22 +37,22 @@ namespace NetServer
         /// <summary>
         /// Fill resets every field, so a pooled object carries nothing over from its previous job.
         /// </summary>
-        public TimeTaskModel Fill(int id, long time, Action execut)
+        public TimeTaskModel Fill(int id, long time, Action execute)
         {
             this.Id = id;
             this.ExecutTime = time;
-            this.execut = execut;
+            this.execute = execute;
             this.IntervalTime = 0;
             this.TimeEventType = TimeEventType.Once;
             return this;
         }
 
-        public TimeTaskModel Fill(int id, long time, long internval, Action execut)
+        public TimeTaskModel Fill(int id, long time, long interval, Action execute)
         {
             this.Id = id;
-            this.execut = execut;
+            this.execute = execute;
             this.ExecutTime = time;
-            this.IntervalTime = internval;
+            this.IntervalTime = interval;
             this.TimeEventType = TimeEventType.Interval;
             return this;
         }
@@ -63,7 +63,7 @@ namespace NetServer
             // action still stays on its schedule; a job that fell several intervals behind catches
             // up one run per tick.
             if (this.TimeEventType == TimeEventType.Interval) { ExecutTime += IntervalTime; }
-            execut?.Invoke();
+            execute?.Invoke();
         }
 
 
@@ -73,7 +73,7 @@ namespace NetServer
         public void Clear()
         {
             this.Id = 0;
-            this.execut = null;
+            this.execute = null;
             this.ExecutTime = 0;
             this.TimeEventType = TimeEventType.None;
         }
