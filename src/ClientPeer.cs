@@ -191,10 +191,9 @@ namespace NetServer
                 {
                     lock (m_CacheInMemory)
                     {
-                        int receiveCount = e.BytesTransferred;
                         // Bytes are appended after what is already held, so a message split over
                         // several receives is put back together.
-                        this.m_CurInDataLength += receiveCount;
+                        this.m_CurInDataLength += e.BytesTransferred;
                         this.m_CacheInMemory.Write(e.Buffer, e.Offset, e.BytesTransferred);
 
                         if (!m_IsReceiveProcess)

@@ -56,7 +56,7 @@ namespace NetServer
             if (this.IsOpen)
                 return;
             this.IsOpen = true;
-            this.mBroadcastThread = new Thread(new ThreadStart(this.Update));
+            this.mBroadcastThread = new Thread(this.Update);
             this.mBroadcastThread.Start();
         }
 

@@ -183,7 +183,7 @@ namespace NetServer
             }
             this.listConnectedClient.Clear();//回收客户端连接集合中对象
             // The timer is set up here but stopped; Start turns it on.
-            timerHeart.Elapsed += new ElapsedEventHandler(this.UpdateHandle);
+            timerHeart.Elapsed += this.UpdateHandle;
             timerHeart.AutoReset = true;
             timerHeart.Enabled = true;
             timerHeart.Stop();
@@ -358,7 +358,7 @@ namespace NetServer
             {
                 // OperationAborted comes from closing the listening socket and is not logged;
                 // after another error, the failed accept's place is given back and accepting goes on.
-                if (e.SocketError != System.Net.Sockets.SocketError.OperationAborted)
+                if (e.SocketError != SocketError.OperationAborted)
                 {
                     Log.Error("接受客户端异常->" + e.SocketError);
                     this.m_AcceptSemaphore.Release();
@@ -380,7 +380,7 @@ namespace NetServer
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void UpdateHandle(System.Object sender, ElapsedEventArgs e)
+        private void UpdateHandle(object sender, ElapsedEventArgs e)
         {
             // Stopping while clients are checked keeps ticks from overlapping when a pass runs
             // long.

@@ -32,7 +32,7 @@ namespace NetServer
             // Tick of 100 ms, so a job runs up to roughly one tick after its due time, never
             // before.
             timer = new System.Timers.Timer(100);
-            timer.Elapsed += new System.Timers.ElapsedEventHandler(OnTimerElapsed);
+            timer.Elapsed += OnTimerElapsed;
             timer.AutoReset = true;
             timer.Enabled = true;
             timer.Start();
@@ -186,7 +186,7 @@ namespace NetServer
             {
                 TimeTaskModel taskModel;
                 DictModels.TryRemove(id, out taskModel);
-                ServerPool.Release<TimeTaskModel>(taskModel);
+                ServerPool.Release(taskModel);
             }
         }
 
@@ -236,7 +236,7 @@ namespace NetServer
             // Uses local time against an unspecified-kind 1970 date, and returns 100 ns ticks
             // rather than seconds or milliseconds.
             TimeSpan ts = DateTime.Now - new DateTime(1970, 1, 1, 0, 0, 0, 0);
-            return (long)ts.Ticks;
+            return ts.Ticks;
         }
         #endregion
     }
