@@ -10,8 +10,8 @@ namespace NetServer.Tests
     using Xunit;
 
     /// <summary>
-    /// Jobs 1 to 8 through a real ServerPeer and loopback clients. The tests of one class run one
-    /// after another, as they share UDP port 8001 and ServerPool; each closes its server.
+    /// The server's work through a real ServerPeer and loopback clients. The tests of one class
+    /// run one after another, as they share UDP port 8001 and ServerPool; each closes its server.
     /// </summary>
     public class ServerPeerTests : IDisposable
     {

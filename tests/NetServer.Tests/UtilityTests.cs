@@ -11,7 +11,7 @@ namespace NetServer.Tests
     using Xunit;
 
     /// <summary>
-    /// Jobs 9 to 13: TimerManager, EventManager, SingleExecute, ConcurrentInteger and BufferManager.
+    /// TimerManager, EventManager, SingleExecute, ConcurrentInteger and BufferManager.
     /// </summary>
     public class UtilityTests
     {
